@@ -1,0 +1,108 @@
+using Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
+using Spectre.Console;
+
+namespace Torritix.ModelManagement.Framework.CLI.Helper;
+
+/// <summary>
+/// Both selectors return a model straight from the argument when it matches, otherwise prompt; null
+/// means nothing installed to choose from.
+/// </summary>
+public static class ModelSelector
+{
+    /// <summary>
+    /// Despite the name this is synchronous and blocks on the console prompt.
+    /// </summary>
+    public static ModelEntry? SelectLLMAsync(List<ModelEntry> models, string? modelArg = null)
+    {
+        // Filter for LLM models only and installed models
+        var llms = models
+            .Where(m => m.Type.Equals("LLM", StringComparison.OrdinalIgnoreCase)
+                        && m.IsInstalled)
+            .ToList();
+
+        // If modelArg is provided, try to find the model by name (case-insensitive)
+        if (!string.IsNullOrWhiteSpace(modelArg))
+        {
+            // Model is compared directly and so must be non-null, while Name is null-checked; the
+            // first match in list order wins.
+            var selectedModel = llms.FirstOrDefault(m => m.Model.Equals(modelArg, StringComparison.OrdinalIgnoreCase) || (m.Name?.Equals(modelArg, StringComparison.OrdinalIgnoreCase) ?? false));
+            if (selectedModel != null)
+            {
+                return selectedModel;
+            }
+            else
+            {
+                AnsiConsole.MarkupLine($"[red]Model '{modelArg}' not found or is not an installed LLM. Please select from below.[/]");
+            }
+        }
+
+        // Cancel if no installed LLMs are available
+        if (llms.Count == 0)
+        {
+            AnsiConsole.MarkupLine("[red]No installed LLM models available.[/]");
+            return null;
+        }
+
+        // Lookup dictionary for formatted display
+        var llmToDisplay = llms.ToDictionary(
+            m => $"[white]{m.Model}[/] [grey37]({m.Platform})[/]",
+            m => m
+        );
+
+        // Prompt user to select a model
+        var selection = AnsiConsole.Prompt(
+            new SelectionPrompt<string>()
+                .Title("Select an [bold]LLM[/] model to run: \n[grey]You can also interact with the OpenAI SDK using the endpoint: http://localhost:8553/v1/openai[/]")
+                .PageSize(10)
+                .AddChoices(llmToDisplay.Keys)
+        );
+
+        // The prompt only offers dictionary keys, so this lookup cannot miss.
+        return llmToDisplay[selection];
+    }
+
+    public static ModelEntry? SelectModelsAsync(List<ModelEntry> models, string? modelArg = null)
+    {
+        // Reassigns the local only; the caller's list is left unfiltered.
+        models = models
+            .Where(m => m.IsInstalled)
+            .ToList();
+
+        // If modelArg is provided, try to find the model by name (case-insensitive)
+        if (!string.IsNullOrWhiteSpace(modelArg))
+        {
+            var selectedModel = models.FirstOrDefault(m => m.Model.Equals(modelArg, StringComparison.OrdinalIgnoreCase) || (m.Name?.Equals(modelArg, StringComparison.OrdinalIgnoreCase) ?? false));
+            if (selectedModel != null)
+            {
+                return selectedModel;
+            }
+            else
+            {
+                AnsiConsole.MarkupLine($"[red]Model '{modelArg}' not found or is not an installed LLM. Please select from below.[/]");
+            }
+        }
+
+        // Cancel if no installed LLMs are available
+        if (models.Count == 0)
+        {
+            AnsiConsole.MarkupLine("[red]No installed LLM models available.[/]");
+            return null;
+        }
+
+        // Lookup dictionary for formatted display
+        var llmToDisplay = models.ToDictionary(
+            m => $"[green]{m.Model}[/] [grey37]({m.Platform})[/]",
+            m => m
+        );
+
+        // Prompt user to select a model
+        var selection = AnsiConsole.Prompt(
+            new SelectionPrompt<string>()
+                .Title("Select an model:")
+                .PageSize(10)
+                .AddChoices(llmToDisplay.Keys)
+        );
+
+        return llmToDisplay[selection];
+    }
+}
