@@ -31,7 +31,7 @@ public static class ManifestUpdater
     /// </summary>
     public static async Task<Manifest> UpdateManifest(String jsonPath)
     {
-        var remoteUrl = "https://updater.example/non_du/ClientService/endpointmgmt/tallavo/Manifest.json";
+        var remoteUrl = Environment.GetEnvironmentVariable("TALLAVO_MANIFEST_URL") ?? "https://updater.example/non_du/ClientService/endpointmgmt/tallavo/Manifest.json";
         var localPath = jsonPath;
 
         using var httpClient = new HttpClient();

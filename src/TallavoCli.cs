@@ -347,15 +347,24 @@ namespace Torritix.ModelManagement.Framework.CLI
             // INFO SUBCOMMAND
             var infoCmd = new Command("info", "Displays information about a model")
             {
-                modelOption
+                modelOption,
+                new Option<bool>("--license", "Show the model's license")
             };
-            // No --license option is defined, so license binds to false and this always prints the
-            // info message.
             infoCmd.Handler = CommandHandler.Create((string model, bool license) =>
             {
                 Console.WriteLine(license
                     ? $"Showing license for model: {model}"
                     : $"Showing info for model: {model}");
+
+                var manifest = Manifest.LoadFromFile(JsonPath);
+                var entry = manifest.Models.FirstOrDefault(m => m.Model.Equals(model, StringComparison.OrdinalIgnoreCase)
+                                                                || m.Name.Equals(model, StringComparison.OrdinalIgnoreCase));
+                if (entry == null)
+                    AnsiConsole.MarkupLine($"[red]No model '{Markup.Escape(model ?? "")}' in the catalogue.[/]");
+                else if (license)
+                    AnsiConsole.WriteLine(entry.License);
+                else
+                    manifest.PrintAll(new() { entry }, verbose: true);
             });
 
             // INSTALL SUBCOMMAND

@@ -1,7 +1,6 @@
 using Torritix.ModelManagement.Framework.CLI.Helper;
 using Torritix.ModelManagement.Framework.CLI.Interfaces;
 using Torritix.ModelManagement.Framework.CLI.Services;
-using Downloader;
 using Spectre.Console;
 using Spectre.Console.Rendering;
 using System.Runtime.Versioning;

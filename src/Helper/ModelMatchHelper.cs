@@ -1,4 +1,4 @@
-using Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
+using static Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
 using OpenAI;
 using OpenAI.Models;
 using Spectre.Console;

@@ -1,4 +1,5 @@
-using Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
+using Torritix.ModelManagement.Framework.CLI.DataObjects;
+using static Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
 using Torritix.ModelManagement.Framework.CLI.Interfaces;
 using Microsoft.Win32;
 using Spectre.Console;

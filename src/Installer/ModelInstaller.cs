@@ -1,4 +1,5 @@
-using Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
+using Torritix.ModelManagement.Framework.CLI.DataObjects;
+using static Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
 using Torritix.ModelManagement.Framework.CLI.Services;
 using Spectre.Console;
 
@@ -68,7 +69,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
             Dictionary<string, ModelEntry> flatModelList = new();
 
             string promptTitle = "[bold blue]Select models to install: " +
-                                 (compatibleModels.Any(m => !m.IsInstalled) ? "(You can reinstall installed models if you wish)[/]" : "[/]");
+                                 (compatibleModels.Any(m => m.IsInstalled) ? "(You can reinstall installed models if you wish)[/]" : "[/]");
 
             var prompt = new MultiSelectionPrompt<string>()
                 .Title(promptTitle)
@@ -223,7 +224,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
                 var msiMatch = msiDisplayNames.FirstOrDefault(display =>
                 {
                     var simplified = Fuzzy(display);
-                    return simplified.StartsWith($"dellmodel{modelKey}") &&
+                    return simplified.StartsWith($"torritixmodel{modelKey}") &&
                            simplified.Contains(hw) &&
                            simplified.Contains(platform);
                 });

@@ -1,0 +1,138 @@
+using Torritix.ModelManagement.Framework.CLI;
+using Torritix.ModelManagement.Framework.CLI.DataObjects;
+using Torritix.ModelManagement.Framework.CLI.Runner;
+using Xunit;
+
+namespace Tallavo.Tests;
+
+[Collection("stand-ins")]
+public class ModelTests
+{
+    private const string CpuModel = "lumen-chat-3b-cpu-x64";
+
+    public ModelTests(StandIns standIns)
+    {
+        standIns.Reset();
+        StandIns.InstallCore().Wait();
+    }
+
+    private static Manifest.ModelEntry Entry(string name) =>
+        Manifest.LoadFromFile(TallavoCli.JsonPath).Models.Single(m => m.Name == name);
+
+    [Fact]
+    public async Task ListShowsTheEntriesForThisArchitectureAndDevices()
+    {
+        var output = await StandIns.Run("CreateModelCommand", "list");
+
+        Assert.Contains(CpuModel, output);
+        Assert.Contains("lumen-chat-3b-gpu-nvidia-x64", output);
+        Assert.Contains("lumen-chat-3b-npu-intel-x64", output);
+        Assert.Contains("vector-embed-small-cpu-x64", output);
+        Assert.DoesNotContain("lumen-chat-7b-gpu-amd-x64", output);
+        Assert.DoesNotContain("arm64", output);
+    }
+
+    [Fact]
+    public async Task ListAllShowsEveryEntryWithPlatformAndInstalledMark()
+    {
+        await StandIns.InstallModel(CpuModel);
+
+        var output = await StandIns.Run("CreateModelCommand", "list all");
+
+        Assert.Contains("Platform", output);
+        Assert.Contains("lumen-chat-7b-gpu-amd-x64", output);
+        Assert.Contains("lumen-chat-3b-npu-qualcomm-arm64", output);
+        Assert.Single(output.Split('\n'), line => line.Contains("Installed"));
+    }
+
+    [Fact]
+    public async Task InfoShowsDetailsOrLicenceAndReportsAnUnknownModel()
+    {
+        var output = await StandIns.Run("CreateModelCommand", "info --model vector-embed-small-cpu-x64");
+        Assert.Contains("Turns text into vectors for search and clustering.", output);
+
+        output = await StandIns.Run("CreateModelCommand", "info --model \"Vector Embed Small\" --license");
+        Assert.Contains("Apache License 2.0", output);
+        Assert.DoesNotContain("Turns text into vectors", output);
+
+        output = await StandIns.Run("CreateModelCommand", "info --model nosuch");
+        Assert.Contains("No model 'nosuch' in the catalogue.", output);
+    }
+
+    [Fact]
+    public async Task InstallDownloadsAndInstallsTheModelThatPingThenLists()
+    {
+        var output = await StandIns.Run("CreateModelCommand", $"install --model {CpuModel}");
+        Assert.Contains("Installed lumen-chat-3b-cpu-x64.msi.", output);
+        Assert.Contains("Cleaned up temporary files for Lumen Chat 3B.", output);
+
+        output = await StandIns.Run("CreateModelCommand", "install --model nosuch");
+        Assert.Contains("Model 'nosuch' not found among compatible models.", output);
+
+        output = await StandIns.Run("CreatePingCommand", "--models");
+        Assert.Contains("TALLAVO runtime is online.", output);
+        Assert.Contains(CpuModel, output);
+        Assert.DoesNotContain("lumen-chat-3b-gpu-nvidia-x64", output);
+    }
+
+    [Fact]
+    public async Task UninstallFindsTheModelsMsiProductAndRemovesIt()
+    {
+        await StandIns.InstallModel(CpuModel);
+
+        var output = await StandIns.Run("CreateModelCommand", $"uninstall --model {CpuModel}");
+        Assert.Contains("Uninstalled Torritix Model Lumen Chat 3B CPU x64.", output);
+
+        output = await StandIns.Run("CreateModelCommand", "uninstall");
+        Assert.Contains("No installed models detected.", output);
+    }
+
+    [Fact]
+    public async Task PingSaysWhetherTheRuntimeAnswers()
+    {
+        Assert.Contains("TALLAVO runtime is online.", await StandIns.Run("CreatePingCommand", ""));
+
+        await BaseInstallerUninstall();
+        Assert.Contains("TALLAVO runtime is not responding.", await StandIns.Run("CreatePingCommand", ""));
+    }
+
+    private static Task BaseInstallerUninstall() =>
+        new Torritix.ModelManagement.Framework.CLI.Installer.BaseInstaller(TallavoCli.JsonPath, false).UninstallCoreServicesAsync();
+
+    [Fact]
+    public async Task ChatStreamsARepliesToEachLineWithTheConversationSoFar_AndGoesOnAfterAnError()
+    {
+        await StandIns.InstallModel(CpuModel);
+        var console = StandIns.NewConsole();
+        Console.SetIn(new StringReader("Hello there\n\nHow are you\nexit\nnever sent\n"));
+
+        await new ChatRunner(Entry(CpuModel)).RunAsync("Be brief");
+
+        AssertContainsOnce(console.Output, "(2 messages so far) You said: Hello there");
+        AssertContainsOnce(console.Output, "(4 messages so far) You said: How are you");
+        Assert.DoesNotContain("never sent", console.Output);
+
+        console = StandIns.NewConsole();
+        Console.SetIn(new StringReader("Hello\n"));
+        await new ChatRunner(Entry("lumen-chat-3b-gpu-nvidia-x64")).RunAsync(null);
+        Assert.Contains("The runtime returned an error", console.Output);
+        Assert.EndsWith("You: ", console.Output.TrimEnd('\n'));
+    }
+
+    private static void AssertContainsOnce(string output, string part) =>
+        Assert.Single(output.Split('\n'), line => line.Contains(part));
+
+    [Fact]
+    public async Task PerformanceMeasuresEachRunAndTheAverage()
+    {
+        await StandIns.InstallModel(CpuModel);
+        var console = StandIns.NewConsole();
+
+        await new PerformanceRunner(Entry(CpuModel)).RunAsync();
+
+        var average = console.Output.Split('\n').Single(line => line.Contains("Average"));
+        var figures = average.Split('│', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(double.Parse).ToList();
+        Assert.Equal(4, figures.Count);
+        Assert.All(figures, f => Assert.True(f > 0));
+    }
+}
