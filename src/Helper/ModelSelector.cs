@@ -45,7 +45,7 @@ public static class ModelSelector
 
         // Lookup dictionary for formatted display
         var llmToDisplay = llms.ToDictionary(
-            m => $"[white]{m.Model}[/] [grey37]({m.Platform})[/]",
+            m => $"[white]{m.Model}[/] [grey37]({m.Hardware}, {m.Platform})[/]",
             m => m
         );
 
@@ -91,7 +91,7 @@ public static class ModelSelector
 
         // Lookup dictionary for formatted display
         var llmToDisplay = models.ToDictionary(
-            m => $"[green]{m.Model}[/] [grey37]({m.Platform})[/]",
+            m => $"[green]{m.Model}[/] [grey37]({m.Hardware}, {m.Platform})[/]",
             m => m
         );
 

@@ -1,5 +1,6 @@
 using Torritix.ModelManagement.Framework.CLI;
 using Torritix.ModelManagement.Framework.CLI.DataObjects;
+using Torritix.ModelManagement.Framework.CLI.Installer;
 using Torritix.ModelManagement.Framework.CLI.Runner;
 using Xunit;
 
@@ -92,25 +93,27 @@ public class ModelTests
     {
         Assert.Contains("TALLAVO runtime is online.", await StandIns.Run("CreatePingCommand", ""));
 
-        await BaseInstallerUninstall();
+        await new BaseInstaller(TallavoCli.JsonPath, false).UninstallCoreServicesAsync();
         Assert.Contains("TALLAVO runtime is not responding.", await StandIns.Run("CreatePingCommand", ""));
     }
 
-    private static Task BaseInstallerUninstall() =>
-        new Torritix.ModelManagement.Framework.CLI.Installer.BaseInstaller(TallavoCli.JsonPath, false).UninstallCoreServicesAsync();
-
     [Fact]
-    public async Task ChatStreamsARepliesToEachLineWithTheConversationSoFar_AndGoesOnAfterAnError()
+    public async Task ChatOffersTheInstalledLlmsAndStreamsARepliesToEachLineWithTheConversationSoFar_AndGoesOnAfterAnError()
     {
         await StandIns.InstallModel(CpuModel);
+        await StandIns.InstallModel("lumen-chat-3b-npu-intel-x64");
         var console = StandIns.NewConsole();
+        console.Profile.Capabilities.Interactive = true;
+        console.Input.PushKey(ConsoleKey.Enter);
         Console.SetIn(new StringReader("Hello there\n\nHow are you\nexit\nnever sent\n"));
 
-        await new ChatRunner(Entry(CpuModel)).RunAsync("Be brief");
+        var output = await StandIns.Run("CreateModelCommand", "run --system \"Be brief\"", console);
 
-        AssertContainsOnce(console.Output, "(2 messages so far) You said: Hello there");
-        AssertContainsOnce(console.Output, "(4 messages so far) You said: How are you");
-        Assert.DoesNotContain("never sent", console.Output);
+        Assert.Contains("Lumen Chat 3B (NPU, x64)", output);
+        Assert.Contains("Launching: Lumen Chat 3B", output);
+        AssertContainsOnce(output, "(2 messages so far) You said: Hello there");
+        AssertContainsOnce(output, "(4 messages so far) You said: How are you");
+        Assert.DoesNotContain("never sent", output);
 
         console = StandIns.NewConsole();
         Console.SetIn(new StringReader("Hello\n"));
