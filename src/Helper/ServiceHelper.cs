@@ -1,5 +1,4 @@
 using Torritix.ModelManagement.Framework.CLI.DataObjects;
-using static Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
 using Torritix.ModelManagement.Framework.CLI.Interfaces;
 using Microsoft.Win32;
 using Spectre.Console;
