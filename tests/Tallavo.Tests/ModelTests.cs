@@ -1,5 +1,6 @@
 using Torritix.ModelManagement.Framework.CLI;
 using Torritix.ModelManagement.Framework.CLI.DataObjects;
+using Torritix.ModelManagement.Framework.CLI.Helper;
 using Torritix.ModelManagement.Framework.CLI.Installer;
 using Torritix.ModelManagement.Framework.CLI.Runner;
 using Xunit;
@@ -9,16 +10,27 @@ namespace Tallavo.Tests;
 [Collection("stand-ins")]
 public class ModelTests
 {
-    private const string CpuModel = "lumen-chat-3b-cpu-x64";
+    private static readonly string Arch = PlatformIdentifier.GetArchitecture();
+    private static readonly string CpuModel = $"lumen-chat-3b-cpu-{Arch}";
+    // The sample PC's vendors, and the catalogue's NPU LLM for this architecture: Intel's on x64,
+    // Qualcomm's on arm64, for which the tests that install it write a Qualcomm NPU record.
+    private static readonly string[] SamplePcVendors = ["", "Nvidia", "Intel"];
+    private static string NpuModel => Entries().Single(m => m.Platform == Arch && m.Hardware == "NPU").Name;
+    private readonly string _devices;
 
     public ModelTests(StandIns standIns)
     {
         standIns.Reset();
+        _devices = Path.Combine(standIns.HostDir, "devices");
         StandIns.InstallCore().Wait();
     }
 
-    private static Manifest.ModelEntry Entry(string name) =>
-        Manifest.LoadFromFile(TallavoCli.JsonPath).Models.Single(m => m.Name == name);
+    private static List<Manifest.ModelEntry> Entries() => Manifest.LoadFromFile(TallavoCli.JsonPath).Models;
+
+    private void RecordQualcommNpu() => File.WriteAllText(Path.Combine(_devices, "qualcomm-npu.json"),
+        """{ "__CLASS": "Win32_PnPEntity", "Name": "Qualcomm Hexagon NPU", "PNPDeviceID": "ACPI\\QCOM0D0A\\0", "PNPClass": "ComputeAccelerator" }""");
+
+    private static Manifest.ModelEntry Entry(string name) => Entries().Single(m => m.Name == name);
 
     [Fact]
     public async Task ListShowsTheEntriesForThisArchitectureAndDevices()
@@ -26,11 +38,8 @@ public class ModelTests
         var output = await StandIns.Run("CreateModelCommand", "list");
 
         Assert.Contains(CpuModel, output);
-        Assert.Contains("lumen-chat-3b-gpu-nvidia-x64", output);
-        Assert.Contains("lumen-chat-3b-npu-intel-x64", output);
-        Assert.Contains("vector-embed-small-cpu-x64", output);
-        Assert.DoesNotContain("lumen-chat-7b-gpu-amd-x64", output);
-        Assert.DoesNotContain("arm64", output);
+        foreach (var model in Entries())
+            Assert.True(output.Contains(model.Name) == (model.Platform == Arch && SamplePcVendors.Contains(model.HardwareVendor)), model.Name);
     }
 
     [Fact]
@@ -63,8 +72,9 @@ public class ModelTests
     [Fact]
     public async Task InstallDownloadsAndInstallsTheModelThatPingThenLists()
     {
+        RecordQualcommNpu();
         var output = await StandIns.Run("CreateModelCommand", $"install --model {CpuModel}");
-        Assert.Contains("Installed lumen-chat-3b-cpu-x64.msi.", output);
+        Assert.Contains($"Installed {CpuModel}.msi.", output);
         Assert.Contains("Cleaned up temporary files for Lumen Chat 3B.", output);
 
         output = await StandIns.Run("CreateModelCommand", "install --model nosuch");
@@ -73,7 +83,7 @@ public class ModelTests
         output = await StandIns.Run("CreatePingCommand", "--models");
         Assert.Contains("TALLAVO runtime is online.", output);
         Assert.Contains(CpuModel, output);
-        Assert.DoesNotContain("lumen-chat-3b-gpu-nvidia-x64", output);
+        Assert.DoesNotContain(NpuModel, output);
     }
 
     [Fact]
@@ -82,7 +92,7 @@ public class ModelTests
         await StandIns.InstallModel(CpuModel);
 
         var output = await StandIns.Run("CreateModelCommand", $"uninstall --model {CpuModel}");
-        Assert.Contains("Uninstalled Torritix Model Lumen Chat 3B CPU x64.", output);
+        Assert.Contains($"Uninstalled Torritix Model Lumen Chat 3B CPU {Arch}.", output);
 
         output = await StandIns.Run("CreateModelCommand", "uninstall");
         Assert.Contains("No installed models detected.", output);
@@ -100,8 +110,9 @@ public class ModelTests
     [Fact]
     public async Task ChatOffersTheInstalledLlmsAndStreamsARepliesToEachLineWithTheConversationSoFar_AndGoesOnAfterAnError()
     {
+        RecordQualcommNpu();
         await StandIns.InstallModel(CpuModel);
-        await StandIns.InstallModel("lumen-chat-3b-npu-intel-x64");
+        await StandIns.InstallModel(NpuModel);
         var console = StandIns.NewConsole();
         console.Profile.Capabilities.Interactive = true;
         console.Input.PushKey(ConsoleKey.Enter);
@@ -109,7 +120,7 @@ public class ModelTests
 
         var output = await StandIns.Run("CreateModelCommand", "run --system \"Be brief\"", console);
 
-        Assert.Contains("Lumen Chat 3B (NPU, x64)", output);
+        Assert.Contains($"Lumen Chat 3B (NPU, {Arch})", output);
         Assert.Contains("Launching: Lumen Chat 3B", output);
         AssertContainsOnce(output, "(2 messages so far) You said: Hello there");
         AssertContainsOnce(output, "(4 messages so far) You said: How are you");

@@ -8,6 +8,7 @@ namespace Tallavo.Tests;
 [Collection("stand-ins")]
 public class SetupTests
 {
+    private static readonly string Arch = PlatformIdentifier.GetArchitecture();
     private readonly StandIns _standIns;
 
     public SetupTests(StandIns standIns)
@@ -31,12 +32,12 @@ public class SetupTests
         console.Input.PushKey(ConsoleKey.Enter);
         var output = await StandIns.Run("CreateInitCommand", "--skip-elevation", console);
 
-        AssertInOrder(output, "Microsoft.VCRedist.2015+.x64 installed.", "Installed Torritix.Core.Services.msi.",
-            "Installed Torritix.AI.Framework.x64.msi.", "Running", "Select models to install", "TALLAVO setup completed!");
+        AssertInOrder(output, $"Microsoft.VCRedist.2015+.{Arch} installed.", "Installed Torritix.Core.Services.msi.",
+            $"Installed Torritix.AI.Framework.{Arch}.msi.", "Running", "Select models to install", "TALLAVO setup completed!");
         Assert.DoesNotContain("reinstall installed models", output);
 
         output = await StandIns.Run("CreateInitCommand", "--core --skip-elevation");
-        Assert.Contains("Microsoft.VCRedist.2015+.x64 is already installed.", output);
+        Assert.Contains($"Microsoft.VCRedist.2015+.{Arch} is already installed.", output);
         Assert.Contains("installed and up to date", output);
         Assert.DoesNotContain("Installing", output);
     }
@@ -45,11 +46,11 @@ public class SetupTests
     public async Task UninstallRemovesModelsThenFrameworkThenCoreServices()
     {
         await StandIns.InstallCore();
-        await StandIns.InstallModel("lumen-chat-3b-cpu-x64");
+        await StandIns.InstallModel($"lumen-chat-3b-cpu-{Arch}");
 
         var output = await StandIns.Run("CreateUninstallCommand", "--dcs --skip-elevation");
 
-        AssertInOrder(output, "Uninstalled Torritix Model Lumen Chat 3B CPU x64.", "Uninstalled Torritix AI Framework x64.",
+        AssertInOrder(output, $"Uninstalled Torritix Model Lumen Chat 3B CPU {Arch}.", $"Uninstalled Torritix AI Framework {Arch}.",
             "Stopping TorritixTechHub service", "Uninstalled Torritix Core Services.");
         Assert.Null(new ServiceHelper(new ServiceControllerFactory(), TallavoCli.JsonPath).GetServiceStatus());
         Assert.False(await new HealthCheck().IsAliveAsync());
