@@ -1,17 +1,15 @@
 using Torritix.ModelManagement.Framework.CLI;
 using Torritix.ModelManagement.Framework.CLI.DataObjects;
-using Torritix.ModelManagement.Framework.CLI.Helper;
 using Torritix.ModelManagement.Framework.CLI.Installer;
 using Torritix.ModelManagement.Framework.CLI.Runner;
 using Xunit;
+using static Tallavo.Tests.StandIns;
 
 namespace Tallavo.Tests;
 
 [Collection("stand-ins")]
 public class ModelTests
 {
-    private static readonly string Arch = PlatformIdentifier.GetArchitecture();
-    private static readonly string CpuModel = $"lumen-chat-3b-cpu-{Arch}";
     // The sample PC's vendors, and the catalogue's NPU LLM for this architecture: Intel's on x64,
     // Qualcomm's on arm64, for which the tests that install it write a Qualcomm NPU record.
     private static readonly string[] SamplePcVendors = ["", "Nvidia", "Intel"];

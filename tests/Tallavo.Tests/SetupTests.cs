@@ -2,13 +2,13 @@ using Torritix.ModelManagement.Framework.CLI;
 using Torritix.ModelManagement.Framework.CLI.Factory;
 using Torritix.ModelManagement.Framework.CLI.Helper;
 using Xunit;
+using static Tallavo.Tests.StandIns;
 
 namespace Tallavo.Tests;
 
 [Collection("stand-ins")]
 public class SetupTests
 {
-    private static readonly string Arch = PlatformIdentifier.GetArchitecture();
     private readonly StandIns _standIns;
 
     public SetupTests(StandIns standIns)
@@ -46,7 +46,7 @@ public class SetupTests
     public async Task UninstallRemovesModelsThenFrameworkThenCoreServices()
     {
         await StandIns.InstallCore();
-        await StandIns.InstallModel($"lumen-chat-3b-cpu-{Arch}");
+        await StandIns.InstallModel(CpuModel);
 
         var output = await StandIns.Run("CreateUninstallCommand", "--dcs --skip-elevation");
 

@@ -4,6 +4,7 @@ using System.Reflection;
 using Spectre.Console;
 using Spectre.Console.Testing;
 using Torritix.ModelManagement.Framework.CLI;
+using Torritix.ModelManagement.Framework.CLI.Helper;
 using Torritix.ModelManagement.Framework.CLI.Installer;
 using Xunit;
 
@@ -17,6 +18,9 @@ namespace Tallavo.Tests;
 public sealed class StandIns : IDisposable
 {
     public static readonly string Root = FindRoot(AppContext.BaseDirectory);
+    // The architecture as the program takes it, and the catalogue's CPU chat model for it.
+    public static readonly string Arch = PlatformIdentifier.GetArchitecture();
+    public static readonly string CpuModel = $"lumen-chat-3b-cpu-{Arch}";
     public readonly string Dir = Path.Combine(Path.GetTempPath(), $"tallavo-tests-{Guid.NewGuid():N}");
     public string HostDir => Path.Combine(Dir, "windows");
 
