@@ -7,25 +7,23 @@ namespace Tallavo.Tests;
 [Collection("stand-ins")]
 public class ComputeTests
 {
-    private readonly string _devices;
+    private readonly StandIns _standIns;
 
     public ComputeTests(StandIns standIns)
     {
+        _standIns = standIns;
         standIns.Reset();
-        _devices = Path.Combine(standIns.HostDir, "devices");
-        foreach (var record in Directory.GetFiles(_devices))
+        foreach (var record in Directory.GetFiles(Path.Combine(standIns.HostDir, "devices")))
             File.Delete(record);
     }
-
-    private void Record(string file, string json) => File.WriteAllText(Path.Combine(_devices, file), json);
 
     [Fact]
     public void FindsCpusGpusAndNpusWithTheirVendors_AndLeavesOtherPnpDevicesOut()
     {
-        Record("cpu.json", """{ "__CLASS": "Win32_Processor", "Name": "AMD Ryzen 7 7840U", "ProcessorId": "178BFBFF00A70F41" }""");
-        Record("gpu.json", """{ "__CLASS": "Win32_VideoController", "Name": "Intel Arc Graphics", "PNPDeviceID": "PCI\\VEN_8086&DEV_7D55" }""");
-        Record("npu.json", """{ "__CLASS": "Win32_PnPEntity", "Name": "Hexagon NPU", "PNPDeviceID": "ACPI\\QCOM0D0A\\0", "PNPClass": "ComputeAccelerator" }""");
-        Record("audio.json", """{ "__CLASS": "Win32_PnPEntity", "Name": "Speakers", "PNPDeviceID": "HDAUDIO\\FUNC_01", "PNPClass": "AudioEndpoint" }""");
+        _standIns.Record("cpu.json", """{ "__CLASS": "Win32_Processor", "Name": "AMD Ryzen 7 7840U", "ProcessorId": "178BFBFF00A70F41" }""");
+        _standIns.Record("gpu.json", """{ "__CLASS": "Win32_VideoController", "Name": "Intel Arc Graphics", "PNPDeviceID": "PCI\\VEN_8086&DEV_7D55" }""");
+        _standIns.Record("npu.json", """{ "__CLASS": "Win32_PnPEntity", "Name": "Hexagon NPU", "PNPDeviceID": "ACPI\\QCOM0D0A\\0", "PNPClass": "ComputeAccelerator" }""");
+        _standIns.Record("audio.json", """{ "__CLASS": "Win32_PnPEntity", "Name": "Speakers", "PNPDeviceID": "HDAUDIO\\FUNC_01", "PNPClass": "AudioEndpoint" }""");
 
         var devices = new ComputeIdentifierService(new WmiQueryService()).GetAllHardwareInfo();
 
@@ -38,7 +36,7 @@ public class ComputeTests
     [Fact]
     public async Task ComputeSaysNoDevicesFoundForAKindWithNoRecord()
     {
-        Record("cpu.json", """{ "__CLASS": "Win32_Processor", "Name": "Intel Core i5", "ProcessorId": "BFEBFBFF000906A3" }""");
+        _standIns.Record("cpu.json", """{ "__CLASS": "Win32_Processor", "Name": "Intel Core i5", "ProcessorId": "BFEBFBFF000906A3" }""");
 
         var output = await StandIns.Run("CreateComputeCommand", "");
 

@@ -14,18 +14,18 @@ public class ModelTests
     // Qualcomm's on arm64, for which the tests that install it write a Qualcomm NPU record.
     private static readonly string[] SamplePcVendors = ["", "Nvidia", "Intel"];
     private static string NpuModel => Entries().Single(m => m.Platform == Arch && m.Hardware == "NPU").Name;
-    private readonly string _devices;
+    private readonly StandIns _standIns;
 
     public ModelTests(StandIns standIns)
     {
+        _standIns = standIns;
         standIns.Reset();
-        _devices = Path.Combine(standIns.HostDir, "devices");
         StandIns.InstallCore().Wait();
     }
 
     private static List<Manifest.ModelEntry> Entries() => Manifest.LoadFromFile(TallavoCli.JsonPath).Models;
 
-    private void RecordQualcommNpu() => File.WriteAllText(Path.Combine(_devices, "qualcomm-npu.json"),
+    private void RecordQualcommNpu() => _standIns.Record("qualcomm-npu.json",
         """{ "__CLASS": "Win32_PnPEntity", "Name": "Qualcomm Hexagon NPU", "PNPDeviceID": "ACPI\\QCOM0D0A\\0", "PNPClass": "ComputeAccelerator" }""");
 
     private static Manifest.ModelEntry Entry(string name) => Entries().Single(m => m.Name == name);
@@ -50,7 +50,7 @@ public class ModelTests
         Assert.Contains("Platform", output);
         Assert.Contains("lumen-chat-7b-gpu-amd-x64", output);
         Assert.Contains("lumen-chat-3b-npu-qualcomm-arm64", output);
-        Assert.Single(output.Split('\n'), line => line.Contains("Installed"));
+        AssertContainsOnce(output, "Installed");
     }
 
     [Fact]

@@ -52,6 +52,11 @@ public sealed class StandIns : IDisposable
             File.Copy(record, Path.Combine(HostDir, "devices", Path.GetFileName(record)));
     }
 
+    /// <summary>
+    /// Writes a device record that the WMI stand-in reads.
+    /// </summary>
+    public void Record(string file, string json) => File.WriteAllText(Path.Combine(HostDir, "devices", file), json);
+
     public static Task InstallCore() => new BaseInstaller(TallavoCli.JsonPath, false).RunAsync();
 
     public static async Task InstallModel(string name)
