@@ -92,7 +92,7 @@ public static class ManifestUpdater
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Failed to update manifest: {ex.Message}[/]");
+            AnsiConsole.MarkupLine($"[red]Failed to update manifest: {Markup.Escape(ex.Message)}[/]");
             // If the local file is missing or unreadable, this fallback call can itself throw, and
             // that exception goes to the caller.
             return Manifest.LoadFromFile(localPath); // fallback
@@ -129,7 +129,7 @@ public static class ManifestUpdater
                 AnsiConsole.MarkupLine($"[green]Manifest updated to the latest version.[/]");
                 if (!string.IsNullOrWhiteSpace(manifest.ChangeLog))
                 {
-                    AnsiConsole.MarkupLine($"[purple]Changelog: {manifest.ChangeLog}[/]");
+                    AnsiConsole.MarkupLine($"[purple]Changelog: {Markup.Escape(manifest.ChangeLog)}[/]");
                 }
             }
 
@@ -159,7 +159,7 @@ public static class ManifestUpdater
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Failed to process manifest: {ex.Message}[/]");
+            AnsiConsole.MarkupLine($"[red]Failed to process manifest: {Markup.Escape(ex.Message)}[/]");
         }
     }
 

@@ -205,7 +205,7 @@ namespace Torritix.ModelManagement.Framework.CLI
                     }
                     catch (Exception ex)
                     {
-                        AnsiConsole.MarkupLine($"[red]Failed to list models: {ex.Message}[/]");
+                        AnsiConsole.MarkupLine($"[red]Failed to list models: {Markup.Escape(ex.Message)}[/]");
                     }
                 }
             });
@@ -260,7 +260,7 @@ namespace Torritix.ModelManagement.Framework.CLI
                 if (selected == null)
                     return;
                 
-                AnsiConsole.MarkupLine($"[bold green]Launching:[/] {selected.Model} on platform [blue]{selected.Platform}[/]");
+                AnsiConsole.MarkupLine($"[bold green]Launching:[/] {Markup.Escape(selected.Model)} on platform [blue]{selected.Platform}[/]");
                 var runner = new ChatRunner(selected);
                 await runner.RunAsync(system);
             });
@@ -289,7 +289,7 @@ namespace Torritix.ModelManagement.Framework.CLI
                 if (selected == null)
                     return;
                 
-                AnsiConsole.MarkupLine($"[bold green]Launching performance:[/] {selected.Model} on platform [blue]{selected.Platform}[/]");
+                AnsiConsole.MarkupLine($"[bold green]Launching performance:[/] {Markup.Escape(selected.Model)} on platform [blue]{selected.Platform}[/]");
                 var runner = new PerformanceRunner(selected);
                 await runner.RunAsync();
             });

@@ -136,13 +136,13 @@ namespace Torritix.ModelManagement.Framework.CLI.DataObjects {
                 // The short form shows TagLine, or N/A when blank; verbose shows the full
                 // Description instead.
                 if (!verbose)
-                    detailsTree.AddNode($"[bold]Description:[/] {(string.IsNullOrWhiteSpace(entry.TagLine) ? "N/A" : entry.TagLine)}");
+                    detailsTree.AddNode($"[bold]Description:[/] {(string.IsNullOrWhiteSpace(entry.TagLine) ? "N/A" : Markup.Escape(entry.TagLine))}");
 
-                detailsTree.AddNode($"[bold]Size:[/] {entry.RecordSize} | Params: {entry.ModelSize}");
+                detailsTree.AddNode($"[bold]Size:[/] {Markup.Escape(entry.RecordSize)} | Params: {Markup.Escape(entry.ModelSize)}");
 
                 if (verbose) {
-                    detailsTree.AddNode($"[bold]Languages:[/] {string.Join(", ", entry.SupportedLanguages)}");
-                    detailsTree.AddNode($"[bold]Description:[/] {entry.Description}");
+                    detailsTree.AddNode($"[bold]Languages:[/] {Markup.Escape(string.Join(", ", entry.SupportedLanguages))}");
+                    detailsTree.AddNode($"[bold]Description:[/] {Markup.Escape(entry.Description)}");
                 }
 
                 string hardware = entry.Hardware;
@@ -151,13 +151,13 @@ namespace Torritix.ModelManagement.Framework.CLI.DataObjects {
                 string platformType = entry.Hardware == "CPU" ? entry.Platform : entry.HardwareVendor;
                 // Row values
                 var rows = new List<IRenderable> {
-                   new Markup($"[green]{entry.Model}[/]\n[grey37]{(entry.IsInstalled ? "[italic]Installed[/]" : "")}[/]"),
-                   new Markup(entry.Name),
-                   new Markup(entry.Type)
+                   new Markup($"[green]{Markup.Escape(entry.Model)}[/]\n[grey37]{(entry.IsInstalled ? "[italic]Installed[/]" : "")}[/]"),
+                   new Markup(Markup.Escape(entry.Name)),
+                   new Markup(Markup.Escape(entry.Type))
                 };
                 if (verbose || platform)
-                    rows.Add(new Markup(entry.Platform));
-                rows.Add((new Markup($"{hardware} ({platformType})")));
+                    rows.Add(new Markup(Markup.Escape(entry.Platform)));
+                rows.Add((new Markup(Markup.Escape($"{hardware} ({platformType})"))));
                 rows.Add(detailsTree);
 
                 table.AddRow(rows.ToArray());

@@ -70,12 +70,12 @@ public class ModelMatchHelper
                 }
                 catch (Exception ex) when (attempt < 3)  // don't terminate the loop if an exception is thrown so it will retry
                 {
-                    AnsiConsole.MarkupLine($"[yellow]Attempt {attempt} failed: {ex.Message}[/]\n");
+                    AnsiConsole.MarkupLine($"[yellow]Attempt {attempt} failed: {Markup.Escape(ex.Message)}[/]\n");
                     await Task.Delay(1000 * attempt);
                 }
                 catch (Exception ex)
                 {
-                    AnsiConsole.MarkupLine($"[red]Unexpected error: {ex.Message}[/]\n");
+                    AnsiConsole.MarkupLine($"[red]Unexpected error: {Markup.Escape(ex.Message)}[/]\n");
                     return;
                 }
 

@@ -32,7 +32,7 @@ public static class ModelSelector
             }
             else
             {
-                AnsiConsole.MarkupLine($"[red]Model '{modelArg}' not found or is not an installed LLM. Please select from below.[/]");
+                AnsiConsole.MarkupLine($"[red]Model '{Markup.Escape(modelArg)}' not found or is not an installed LLM. Please select from below.[/]");
             }
         }
 
@@ -45,7 +45,7 @@ public static class ModelSelector
 
         // Lookup dictionary for formatted display
         var llmToDisplay = llms.ToDictionary(
-            m => $"[white]{m.Model}[/] [grey37]({m.Hardware}, {m.Platform})[/]",
+            m => $"[white]{Markup.Escape(m.Model)}[/] [grey37]({m.Hardware}, {m.Platform})[/]",
             m => m
         );
 
@@ -78,7 +78,7 @@ public static class ModelSelector
             }
             else
             {
-                AnsiConsole.MarkupLine($"[red]Model '{modelArg}' not found or is not an installed LLM. Please select from below.[/]");
+                AnsiConsole.MarkupLine($"[red]Model '{Markup.Escape(modelArg)}' not found or is not an installed LLM. Please select from below.[/]");
             }
         }
 
@@ -91,7 +91,7 @@ public static class ModelSelector
 
         // Lookup dictionary for formatted display
         var llmToDisplay = models.ToDictionary(
-            m => $"[green]{m.Model}[/] [grey37]({m.Hardware}, {m.Platform})[/]",
+            m => $"[green]{Markup.Escape(m.Model)}[/] [grey37]({m.Hardware}, {m.Platform})[/]",
             m => m
         );
 

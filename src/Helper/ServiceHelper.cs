@@ -56,7 +56,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper
             }
             catch (Exception ex)
             {
-                AnsiConsole.MarkupLine($"[red]Failed to load models: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Failed to load models: {Markup.Escape(ex.Message)}[/]");
                 return false;
             }
 
@@ -78,7 +78,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper
             }
             catch (Exception ex)
             {
-                AnsiConsole.MarkupLine($"[red]Failed to start TorritixTechHub service: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Failed to start TorritixTechHub service: {Markup.Escape(ex.Message)}[/]");
                 return false;
             }
 
@@ -138,7 +138,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper
             }
             catch (Exception ex)
             {
-                AnsiConsole.MarkupLine($"[red]Failed while restarting agents: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Failed while restarting agents: {Markup.Escape(ex.Message)}[/]");
                 return false;
             }
         }

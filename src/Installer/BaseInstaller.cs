@@ -44,7 +44,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
             }
             catch (Exception ex)
             {
-                AnsiConsole.MarkupLine($"[red]Failed to load models: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Failed to load models: {Markup.Escape(ex.Message)}[/]");
                 return;
             }
 

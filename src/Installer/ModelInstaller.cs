@@ -29,7 +29,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
             }
             catch (Exception ex)
             {
-                AnsiConsole.MarkupLine($"[red]Failed to load models: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Failed to load models: {Markup.Escape(ex.Message)}[/]");
                 return new List<ModelEntry>();
             }
 
@@ -50,12 +50,12 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
 
                 if (matched != null)
                 {
-                    AnsiConsole.MarkupLine($"[green]Found model: {matched.Model}[/]");
+                    AnsiConsole.MarkupLine($"[green]Found model: {Markup.Escape(matched.Model)}[/]");
                     return new List<ModelEntry> { matched }; // Return early
                 }
                 else
                 {
-                    AnsiConsole.MarkupLine($"[red]Model '{modelArg}' not found among compatible models.[/]");
+                    AnsiConsole.MarkupLine($"[red]Model '{Markup.Escape(modelArg)}' not found among compatible models.[/]");
                     return new List<ModelEntry>();
                 }
             }
@@ -95,21 +95,21 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
                     string label;
                     if (model.IsInstalled)
                     {
-                        label = $"[gray](installed) {model.Model} ({model.Hardware}) {model.RecordSize} - {model.TagLine}[/]";
+                        label = $"[gray](installed) {Markup.Escape(model.Model)} ({model.Hardware}) {Markup.Escape(model.RecordSize)} - {Markup.Escape(model.TagLine)}[/]";
                     }
                     else
                     {
                         label = $"{(model.IsInstalled ? " [gray](installed)[/] " : "")}" +
-                        $"[white]{model.Model}[/] " +
+                        $"[white]{Markup.Escape(model.Model)}[/] " +
                         $"[{modelColor}]({model.Hardware})[/] " +
-                        $"{model.RecordSize} - " +
-                        $"[grey66]{model.TagLine}[/]";
+                        $"{Markup.Escape(model.RecordSize)} - " +
+                        $"[grey66]{Markup.Escape(model.TagLine)}[/]";
                     }
                     flatModelList[label] = model;
                     groupChoices.Add(label);
                 }
 
-                prompt.AddChoiceGroup($"[white]{type}[/]", groupChoices);
+                prompt.AddChoiceGroup($"[white]{Markup.Escape(type)}[/]", groupChoices);
             }
 
             var selectedLabels = AnsiConsole.Prompt(prompt);
@@ -143,17 +143,17 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
                 try
                 {
                     // DOWNLOAD
-                    AnsiConsole.MarkupLine($"[bold blue]Downloading {model.Model} installer package...[/]");
+                    AnsiConsole.MarkupLine($"[bold blue]Downloading {Markup.Escape(model.Model)} installer package...[/]");
                     var zipFilePath = Path.Combine(tempPath, model.ZipName);
 
                     await FileDownloaderExtractor.DownloadFileAsync(model.ZipUrl, zipFilePath);
 
                     // EXTRACT
-                    AnsiConsole.MarkupLine($"[bold blue]Extracting {model.Model} package...[/]");
+                    AnsiConsole.MarkupLine($"[bold blue]Extracting {Markup.Escape(model.Model)} package...[/]");
                     FileDownloaderExtractor.ExtractZip(zipFilePath, tempPath);
 
                     // INSTALL MSIs
-                    AnsiConsole.MarkupLine($"[bold blue]Installing {model.Model} components...[/]");
+                    AnsiConsole.MarkupLine($"[bold blue]Installing {Markup.Escape(model.Model)} components...[/]");
                     var installer = new MSIInstaller(
                         processRunner: new ProcessRunner(),
                         fileLocator: new FileLocator(),
@@ -162,11 +162,11 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
                     );
                     installer.InstallAllMsis(tempPath);
 
-                    AnsiConsole.MarkupLine($"[green]{model.Model} installation complete.[/]");
+                    AnsiConsole.MarkupLine($"[green]{Markup.Escape(model.Model)} installation complete.[/]");
                 }
                 catch (Exception ex)
                 {
-                    AnsiConsole.MarkupLine($"[bold red]Error installing {model.Model}: [/]{ex.Message}");
+                    AnsiConsole.MarkupLine($"[bold red]Error installing {Markup.Escape(model.Model)}: [/]{Markup.Escape(ex.Message)}");
                 }
                 finally
                 {
@@ -175,12 +175,12 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
                         if (Directory.Exists(tempPath))
                         {
                             Directory.Delete(tempPath, true);
-                            AnsiConsole.MarkupLine($"[grey]Cleaned up temporary files for {model.Model}.[/]");
+                            AnsiConsole.MarkupLine($"[grey]Cleaned up temporary files for {Markup.Escape(model.Model)}.[/]");
                         }
                     }
                     catch (Exception cleanupEx)
                     {
-                        AnsiConsole.MarkupLine($"[yellow]Failed to clean up temp files for {model.Model}: [/]{cleanupEx.Message}");
+                        AnsiConsole.MarkupLine($"[yellow]Failed to clean up temp files for {Markup.Escape(model.Model)}: [/]{Markup.Escape(cleanupEx.Message)}");
                     }
                 }
             }
@@ -196,7 +196,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
             }
             catch (Exception ex)
             {
-                AnsiConsole.MarkupLine($"[red]Failed to load models: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Failed to load models: {Markup.Escape(ex.Message)}[/]");
                 return new();
             }
 
@@ -229,11 +229,11 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
                            simplified.Contains(platform);
                 });
 
-                var label = $"[blue]{model.Model}[/] [gray]({model.Hardware}, {model.Platform})[/]";
+                var label = $"[blue]{Markup.Escape(model.Model)}[/] [gray]({model.Hardware}, {model.Platform})[/]";
 
                 if (msiMatch != null)
                 {
-                    label += $"\n[yellow]{msiMatch}[/]";
+                    label += $"\n[yellow]{Markup.Escape(msiMatch)}[/]";
                     modelToMsiMap[label] = (model, msiMatch);
                 }
                 else
@@ -258,11 +258,11 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
 
                 if (matched.model != null && !string.IsNullOrEmpty(matched.msiName))
                 {
-                    AnsiConsole.MarkupLine($"[green]Matched model for uninstall: {matched.model.Model}[/]");
+                    AnsiConsole.MarkupLine($"[green]Matched model for uninstall: {Markup.Escape(matched.model.Model)}[/]");
                     return new() { matched };
                 }
 
-                AnsiConsole.MarkupLine($"[red]Could not find installed model matching '{modelArg}'.[/]");
+                AnsiConsole.MarkupLine($"[red]Could not find installed model matching '{Markup.Escape(modelArg)}'.[/]");
                 return new();
             }
 
@@ -333,8 +333,8 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
             foreach (var (model, productName) in toUninstall)
             {
                 AnsiConsole.WriteLine();
-                AnsiConsole.MarkupLine($"[bold red]Uninstalling Model:[/] [blue]{model.Model}[/] [gray]({model.Hardware}, {model.Platform})[/]");
-                AnsiConsole.MarkupLine($"[gray]Linked MSI:[/] [yellow]{productName}[/]");
+                AnsiConsole.MarkupLine($"[bold red]Uninstalling Model:[/] [blue]{Markup.Escape(model.Model)}[/] [gray]({model.Hardware}, {model.Platform})[/]");
+                AnsiConsole.MarkupLine($"[gray]Linked MSI:[/] [yellow]{Markup.Escape(productName)}[/]");
 
                 await uninstaller.UninstallProductByDisplayNameAsync(productName);
             }

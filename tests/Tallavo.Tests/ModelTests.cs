@@ -51,6 +51,12 @@ public class ModelTests
         Assert.Contains("lumen-chat-7b-gpu-amd-x64", output);
         Assert.Contains("lumen-chat-3b-npu-qualcomm-arm64", output);
         AssertContainsOnce(output, "Installed");
+
+        var console = StandIns.NewConsole();
+        var manifest = Manifest.LoadFromFile(TallavoCli.JsonPath);
+        manifest.Models[0].Name = "Chat [v2]";
+        manifest.PrintAll(null, false, true);
+        Assert.Contains("Chat [v2]", console.Output);
     }
 
     [Fact]
@@ -75,13 +81,32 @@ public class ModelTests
         Assert.Contains($"Installed {CpuModel}.msi.", output);
         Assert.Contains("Cleaned up temporary files for Lumen Chat 3B.", output);
 
-        output = await StandIns.Run("CreateModelCommand", "install --model nosuch");
-        Assert.Contains("Model 'nosuch' not found among compatible models.", output);
+        output = await StandIns.Run("CreateModelCommand", "install --model no[such]");
+        Assert.Contains("Model 'no[such]' not found among compatible models.", output);
 
         output = await StandIns.Run("CreatePingCommand", "--models");
         Assert.Contains("TALLAVO runtime is online.", output);
         Assert.Contains(CpuModel, output);
         Assert.DoesNotContain(NpuModel, output);
+
+        File.WriteAllText(TallavoCli.JsonPath, """{ "Models": [ 1 ] }""");
+        try
+        {
+            output = await StandIns.Run("CreatePingCommand", "--models");
+            Assert.Contains("Failed to list models: The JSON value could not be converted", output);
+        }
+        finally
+        {
+            File.Copy(Path.Combine(_standIns.Dir, "server", "Manifest.json"), TallavoCli.JsonPath, true);
+        }
+
+        var unreachable = Entry(CpuModel);
+        unreachable.ZipUrl = "http://[::1]:1/package.zip";
+        var console = StandIns.NewConsole();
+        await new ModelInstaller(TallavoCli.JsonPath).InstallModelsAsync([unreachable, Entry(NpuModel)]);
+        Assert.Contains("Error installing Lumen Chat 3B: ", console.Output);
+        Assert.Contains("[::1]:1", console.Output);
+        Assert.Contains($"Installed {NpuModel}.msi.", console.Output);
     }
 
     [Fact]
@@ -116,8 +141,9 @@ public class ModelTests
         console.Input.PushKey(ConsoleKey.Enter);
         Console.SetIn(new StringReader("Hello there\n\nHow are you\nexit\nnever sent\n"));
 
-        var output = await StandIns.Run("CreateModelCommand", "run --system \"Be brief\"", console);
+        var output = await StandIns.Run("CreateModelCommand", "run --model no[such] --system \"Be brief\"", console);
 
+        Assert.Contains("Model 'no[such]' not found or is not an installed LLM.", output);
         Assert.Contains($"Lumen Chat 3B (NPU, {Arch})", output);
         Assert.Contains("Launching: Lumen Chat 3B", output);
         AssertContainsOnce(output, "(2 messages so far) You said: Hello there");
@@ -139,10 +165,13 @@ public class ModelTests
     {
         await StandIns.InstallModel(CpuModel);
         var console = StandIns.NewConsole();
+        console.Profile.Capabilities.Interactive = true;
+        console.Input.PushKey(ConsoleKey.Enter);
 
-        await new PerformanceRunner(Entry(CpuModel)).RunAsync();
+        var output = await StandIns.Run("CreateModelCommand", "performance --model no[such]", console);
 
-        var average = console.Output.Split('\n').Single(line => line.Contains("Average"));
+        Assert.Contains("Model 'no[such]' not found", output);
+        var average = output.Split('\n').Single(line => line.Contains("Average"));
         var figures = average.Split('│', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(double.Parse).ToList();
         Assert.Equal(4, figures.Count);
         Assert.All(figures, f => Assert.True(f > 0));

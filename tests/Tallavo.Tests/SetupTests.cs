@@ -74,7 +74,7 @@ public class SetupTests
     {
         var served = Path.Combine(_standIns.Dir, "server", "newer");
         Directory.CreateDirectory(served);
-        File.WriteAllText(Path.Combine(served, "Manifest.json"), """{ "CliVersion": "1.1.0", "ChangeLog": "Newer models" }""");
+        File.WriteAllText(Path.Combine(served, "Manifest.json"), """{ "CliVersion": "1.1.0", "ChangeLog": "[Added] Newer models" }""");
         var local = Path.Combine(_standIns.Dir, "Manifest.json");
         File.Copy(TallavoCli.JsonPath, local, true);
         File.SetLastWriteTimeUtc(local, new DateTime(2020, 1, 1));
@@ -89,12 +89,17 @@ public class SetupTests
             return;
         }
         Assert.Equal("1.1.0", manifest.CliVersion);
-        AssertInOrder(console.Output, "Manifest updated to the latest version.", "Changelog: Newer models",
+        AssertInOrder(console.Output, "Manifest updated to the latest version.", "Changelog: [Added] Newer models",
             "Your CLI version 1.0.0 is outdated");
 
         console = StandIns.NewConsole();
         await ManifestUpdater.UpdateManifest(local);
         Assert.DoesNotContain("Manifest updated", console.Output);
         Assert.Contains("outdated", console.Output);
+
+        Environment.SetEnvironmentVariable("TALLAVO_MANIFEST_URL", "http://[::1]:1/Manifest.json");
+        console = StandIns.NewConsole();
+        Assert.Equal("1.1.0", (await ManifestUpdater.UpdateManifest(local)).CliVersion);
+        Assert.Contains("Failed to update manifest", console.Output);
     }
 }
