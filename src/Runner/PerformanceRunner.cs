@@ -28,7 +28,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Runner
 
             try
             {
-                await AnsiConsole.Status().StartAsync($"Measuring {_model.Model}...", async ctx =>
+                await AnsiConsole.Status().StartAsync($"Measuring {Markup.Escape(_model.Model)}...", async ctx =>
                 {
                     for (var run = 1; run <= Runs; run++)
                     {

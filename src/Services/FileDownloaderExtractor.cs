@@ -16,7 +16,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Services
 
             await AnsiConsole.Progress().StartAsync(async ctx =>
             {
-                var task = ctx.AddTask($"Downloading {Path.GetFileName(destinationPath)}", maxValue: response.Content.Headers.ContentLength ?? 1);
+                var task = ctx.AddTask($"Downloading {Markup.Escape(Path.GetFileName(destinationPath))}", maxValue: response.Content.Headers.ContentLength ?? 1);
                 await using var source = await response.Content.ReadAsStreamAsync();
                 await using var target = File.Create(destinationPath);
                 var buffer = new byte[81920];

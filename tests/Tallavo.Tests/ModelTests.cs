@@ -102,8 +102,11 @@ public class ModelTests
 
         var unreachable = Entry(CpuModel);
         unreachable.ZipUrl = "http://[::1]:1/package.zip";
+        var bracketed = Entry(NpuModel);
+        bracketed.ZipName = "npu [1].zip";
         var console = StandIns.NewConsole();
-        await new ModelInstaller(TallavoCli.JsonPath).InstallModelsAsync([unreachable, Entry(NpuModel)]);
+        console.Profile.Capabilities.Interactive = true;
+        await new ModelInstaller(TallavoCli.JsonPath).InstallModelsAsync([unreachable, bracketed]);
         Assert.Contains("Error installing Lumen Chat 3B: ", console.Output);
         Assert.Contains("[::1]:1", console.Output);
         Assert.Contains($"Installed {NpuModel}.msi.", console.Output);
