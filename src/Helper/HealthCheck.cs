@@ -21,8 +21,8 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper
         {
             try
             {
-                var medelRequest = await _client.GetModelsAsync();
-                return !medelRequest.GetRawResponse().IsError;
+                var modelsResponse = await _client.GetModelsAsync();
+                return !modelsResponse.GetRawResponse().IsError;
             }
             catch (Exception ex)
             {

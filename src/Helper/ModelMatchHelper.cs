@@ -42,8 +42,8 @@ public class ModelMatchHelper
                     ctx.Spinner(Spinner.Known.Dots);
                     ctx.SpinnerStyle(Style.Parse("cyan"));
 
-                    var modelsOptions = await _client.GetModelsAsync();
-                    var installed = modelsOptions?.Value;
+                    var modelsResponse = await _client.GetModelsAsync();
+                    var installed = modelsResponse?.Value;
                     // An empty or missing list ends the retries at once instead of counting as a
                     // failure.
                     if (installed == null || installed.Count == 0)
