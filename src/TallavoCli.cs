@@ -255,7 +255,7 @@ namespace Torritix.ModelManagement.Framework.CLI
                 
                 // Returns null when nothing is chosen or nothing matches. The handler then exits
                 // without a message.
-                var selected = ModelSelector.SelectLLMAsync(models, model);
+                var selected = ModelSelector.SelectLLM(models, model);
 
                 if (selected == null)
                     return;
@@ -284,7 +284,7 @@ namespace Torritix.ModelManagement.Framework.CLI
                 await matcher.UpdateInstalledFlagsAsync(models);
                 
                 // Unlike run, this uses the general selector, not the LLM-only one.
-                var selected = ModelSelector.SelectModelsAsync(models, model);
+                var selected = ModelSelector.SelectModel(models, model);
                 
                 if (selected == null)
                     return;

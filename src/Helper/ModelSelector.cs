@@ -10,9 +10,9 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper;
 public static class ModelSelector
 {
     /// <summary>
-    /// Despite the name this is synchronous and blocks on the console prompt.
+    /// Blocks on the console prompt.
     /// </summary>
-    public static ModelEntry? SelectLLMAsync(List<ModelEntry> models, string? modelArg = null)
+    public static ModelEntry? SelectLLM(List<ModelEntry> models, string? modelArg = null)
     {
         // Filter for LLM models only and installed models
         var llms = models
@@ -61,7 +61,7 @@ public static class ModelSelector
         return llmToDisplay[selection];
     }
 
-    public static ModelEntry? SelectModelsAsync(List<ModelEntry> models, string? modelArg = null)
+    public static ModelEntry? SelectModel(List<ModelEntry> models, string? modelArg = null)
     {
         // Reassigns the local only; the caller's list is left unfiltered.
         models = models
