@@ -14,7 +14,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper
     [SupportedOSPlatform("windows")]
     public class ServiceHelper
     {
-        private const string ServiceName = "TorritixTechHub";
+        private const string ServiceName = Constants.TorritixTechHubService;
         private const int TimeoutMilliseconds = 10000;
 
         private readonly IServiceControllerFactory _serviceControllerFactory;

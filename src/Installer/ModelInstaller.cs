@@ -1,5 +1,6 @@
 using Torritix.ModelManagement.Framework.CLI.DataObjects;
 using static Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
+using Torritix.ModelManagement.Framework.CLI.Helper;
 using Torritix.ModelManagement.Framework.CLI.Services;
 using Spectre.Console;
 
@@ -294,8 +295,8 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
 
             string[] registryPaths = new[]
             {
-                @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall",
-                @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"
+                Constants.UninstallRegistryPath,
+                Constants.Wow6432UninstallRegistryPath
             };
 
             foreach (var path in registryPaths)
@@ -306,7 +307,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Installer
                 foreach (var subKeyName in key.GetSubKeyNames())
                 {
                     using var subKey = key.OpenSubKey(subKeyName);
-                    var displayName = subKey?.GetValue("DisplayName") as string;
+                    var displayName = subKey?.GetValue(Constants.RegistryDisplayName) as string;
 
                     if (!string.IsNullOrWhiteSpace(displayName) &&
                         displayName.StartsWith("Torritix Model", StringComparison.OrdinalIgnoreCase))
