@@ -29,10 +29,9 @@ public static class ManifestUpdater
     /// time is set to that header value after each download, so the two can be compared on the next
     /// run.
     /// </summary>
-    public static async Task<Manifest> UpdateManifest(String jsonPath)
+    public static async Task<Manifest> UpdateManifest(string localPath)
     {
         var remoteUrl = Environment.GetEnvironmentVariable("TALLAVO_MANIFEST_URL") ?? "https://updater.example/non_du/ClientService/endpointmgmt/tallavo/Manifest.json";
-        var localPath = jsonPath;
 
         using var httpClient = new HttpClient();
 

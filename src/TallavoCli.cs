@@ -23,7 +23,7 @@ namespace Torritix.ModelManagement.Framework.CLI
         /// The manifest sits next to the executable, so updating it usually needs admin rights.
         /// That is why ManifestUpdater checks elevation.
         /// </summary>
-        public static string JsonPath => System.IO.Path.Combine(AppContext.BaseDirectory, "Manifest.json");
+        public static string JsonPath => Path.Combine(AppContext.BaseDirectory, "Manifest.json");
 
         static async Task<int> Main(string[] args)
         {

@@ -145,7 +145,6 @@ namespace Torritix.ModelManagement.Framework.CLI.DataObjects {
                     detailsTree.AddNode($"[bold]Description:[/] {Markup.Escape(entry.Description)}");
                 }
 
-                string hardware = entry.Hardware;
                 // CPU models show the architecture, others the vendor, e.g. "CPU (x64)" or "GPU
                 // (vendor)".
                 string platformType = entry.Hardware == "CPU" ? entry.Platform : entry.HardwareVendor;
@@ -157,7 +156,7 @@ namespace Torritix.ModelManagement.Framework.CLI.DataObjects {
                 };
                 if (verbose || platform)
                     rows.Add(new Markup(Markup.Escape(entry.Platform)));
-                rows.Add((new Markup(Markup.Escape($"{hardware} ({platformType})"))));
+                rows.Add(new Markup(Markup.Escape($"{entry.Hardware} ({platformType})")));
                 rows.Add(detailsTree);
 
                 table.AddRow(rows.ToArray());

@@ -20,11 +20,10 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper
             if (exe == null)
                 throw new InvalidOperationException("Cannot determine executable path.");
 
-            string appPath = exe;
             string workingDir = Environment.CurrentDirectory;
 
 
-            string exeQuoted = $"\"{appPath}\"";
+            string exeQuoted = $"\"{exe}\"";
 
 
             var psi = new ProcessStartInfo

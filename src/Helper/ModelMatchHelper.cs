@@ -38,7 +38,7 @@ public class ModelMatchHelper
             {
                 try
                 {
-                    ctx.Status($"Attempt {attempt} of {3}...");
+                    ctx.Status($"Attempt {attempt} of 3...");
                     ctx.Spinner(Spinner.Known.Dots);
                     ctx.SpinnerStyle(Style.Parse("cyan"));
 
@@ -55,7 +55,7 @@ public class ModelMatchHelper
                     // Case-insensitive so ids differing only in letter case still match catalogue
                     // names.
                     var installedIds = new HashSet<string>(installed.Select(m => m.Id), StringComparer.OrdinalIgnoreCase);
-                    var platformArch = GetPlatformArchitecture();
+                    var platformArch = PlatformIdentifier.GetArchitecture();
 
                     foreach (var model in allModels)
                     {
@@ -95,6 +95,4 @@ public class ModelMatchHelper
             new OpenAIClientOptions { Endpoint = new Uri("http://localhost:8553/v1/openai/") }
         );
     }
-
-    private static readonly Func<string> GetPlatformArchitecture = () => PlatformIdentifier.GetArchitecture();
 }
