@@ -44,7 +44,7 @@ public static class ModelSelector
         }
 
         // Lookup dictionary for formatted display
-        var llmToDisplay = llms.ToDictionary(
+        var displayToLlm = llms.ToDictionary(
             m => $"[white]{Markup.Escape(m.Model)}[/] [grey37]({m.Hardware}, {m.Platform})[/]",
             m => m
         );
@@ -54,11 +54,11 @@ public static class ModelSelector
             new SelectionPrompt<string>()
                 .Title("Select an [bold]LLM[/] model to run: \n[grey]You can also interact with the OpenAI SDK using the endpoint: http://localhost:8553/v1/openai[/]")
                 .PageSize(10)
-                .AddChoices(llmToDisplay.Keys)
+                .AddChoices(displayToLlm.Keys)
         );
 
         // The prompt only offers dictionary keys, so this lookup cannot miss.
-        return llmToDisplay[selection];
+        return displayToLlm[selection];
     }
 
     public static ModelEntry? SelectModel(List<ModelEntry> models, string? modelArg = null)
@@ -90,7 +90,7 @@ public static class ModelSelector
         }
 
         // Lookup dictionary for formatted display
-        var llmToDisplay = models.ToDictionary(
+        var displayToModel = models.ToDictionary(
             m => $"[green]{Markup.Escape(m.Model)}[/] [grey37]({m.Hardware}, {m.Platform})[/]",
             m => m
         );
@@ -100,9 +100,9 @@ public static class ModelSelector
             new SelectionPrompt<string>()
                 .Title("Select an model:")
                 .PageSize(10)
-                .AddChoices(llmToDisplay.Keys)
+                .AddChoices(displayToModel.Keys)
         );
 
-        return llmToDisplay[selection];
+        return displayToModel[selection];
     }
 }

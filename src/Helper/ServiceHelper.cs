@@ -186,12 +186,12 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper
                 async ctx =>
                 {
                     // The bar's max equals attempts, but the warm-up loop below already fills all
-                    // five steps before any health check.
+                    // its steps before any health check.
                     var task = ctx.AddTask("[green]Checking if service is alive[/]", autoStart: true, maxValue: attempts);
                     task.IsIndeterminate = false;
 
                     // Wait before checking health, TALLAVO service takes a while to start up
-                    for (int i = 0; i < 5; i++)
+                    for (int i = 0; i < attempts; i++)
                     {
                         await Task.Delay(125);
                         task.Increment(1);
