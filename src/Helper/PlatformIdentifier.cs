@@ -19,8 +19,8 @@ public static class PlatformIdentifier
     public static string GetArchitecture() =>
         RuntimeInformation.OSArchitecture switch
         {
-            Architecture.X64 => "x64",
-            Architecture.Arm64 => "arm64",
+            Architecture.X64 => Constants.ArchitectureX64,
+            Architecture.Arm64 => Constants.ArchitectureArm64,
             Architecture.X86 => "x86",
             Architecture.Arm => "arm",
             _ => "unknown"
