@@ -9,7 +9,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper
     {
         private static OpenAIModelClient _client = CreateClient();
 
-        public HealthCheck(OpenAIModelClient client = default!)
+        public HealthCheck(OpenAIModelClient? client = null)
         {
             if (client is not null)
                 _client = client;
