@@ -21,4 +21,5 @@ public static class Constants {
     public const string RegistryDisplayName = "DisplayName";
     public const string RegistryDisplayVersion = "DisplayVersion";
     public const string TorritixTechHubService = "TorritixTechHub";
+    public const string RuntimeEndpoint = "http://localhost:8553/v1/openai/";
 }

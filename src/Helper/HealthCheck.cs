@@ -37,7 +37,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Helper
                     credential: new("tallavo"),
                     options: new()
                     {
-                        Endpoint = new Uri("http://localhost:8553/v1/openai/")
+                        Endpoint = new Uri(Constants.RuntimeEndpoint)
                     }
                 );
         }

@@ -92,7 +92,7 @@ public class ModelMatchHelper
     {
         return new OpenAIModelClient(
             new ApiKeyCredential("tallavo"),
-            new OpenAIClientOptions { Endpoint = new Uri("http://localhost:8553/v1/openai/") }
+            new OpenAIClientOptions { Endpoint = new Uri(Constants.RuntimeEndpoint) }
         );
     }
 }

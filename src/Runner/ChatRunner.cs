@@ -3,6 +3,7 @@ using System.Text;
 using OpenAI;
 using OpenAI.Chat;
 using Spectre.Console;
+using Torritix.ModelManagement.Framework.CLI.Helper;
 using static Torritix.ModelManagement.Framework.CLI.DataObjects.Manifest;
 
 namespace Torritix.ModelManagement.Framework.CLI.Runner
@@ -73,7 +74,7 @@ namespace Torritix.ModelManagement.Framework.CLI.Runner
             return new ChatClient(
                 model.Name,
                 new ApiKeyCredential("tallavo"),
-                new OpenAIClientOptions { Endpoint = new Uri("http://localhost:8553/v1/openai/") });
+                new OpenAIClientOptions { Endpoint = new Uri(Constants.RuntimeEndpoint) });
         }
     }
 }
